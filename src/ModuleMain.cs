@@ -109,7 +109,7 @@ namespace srcdsModule
 
         private void Settings_SettingModified(object sender, SettingModifiedEventArgs e)
         {
-            if (e.SettingName != null && e.SettingName == nameof(this.settings.CSGOGamemode) && e.NewValue != null)
+            if (e.SettingName != null && e.SettingName == nameof(this.settings.SRCDS.CSGOGamemode) && e.NewValue != null)
             {
                 SRCDSConfig.CSGOGamemodes newGamemode = (SRCDSConfig.CSGOGamemodes)e.NewValue;
 
