@@ -24,7 +24,6 @@ string command;
 while ((command = Console.ReadLine()) != null)
 {
     var words = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-    var method = web.GetType().GetMethod(words.FirstOrDefault() ?? "");
     switch (words.FirstOrDefault())
     {
         case "start":
@@ -55,6 +54,7 @@ while ((command = Console.ReadLine()) != null)
             module.settings.OnSettingModified(names[1], value);
             break;
         default:
+            var method = web.GetType().GetMethod(words.FirstOrDefault() ?? "");
             if (method?.GetCustomAttribute<JSONMethodAttribute>() == null)
             {
                 app.WriteLine(command);

@@ -112,9 +112,10 @@ namespace srcdsModule
             }
 
             this.rconPassword = string.IsNullOrEmpty(srcds.CustomRCONPassword) ? NewPassword() : srcds.CustomRCONPassword;
-            string password = tv.TournamentMode ? NewPassword() : srcds.ServerPassword;
+            string password = srcds.ServerPassword;
             if (tv.TournamentMode)
             {
+                password = NewPassword();
                 File.AppendAllText(Path.Combine(tv.TournamentModeOutput, "tournament.csv"), $"{DateTime.Now:s},connect {srcds.ServerIPBinding}:{srcds.ServerPortBinding}; password {password}{Environment.NewLine}");
             }
 
