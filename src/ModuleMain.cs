@@ -131,8 +131,8 @@ namespace srcdsModule
                         this.settings.SRCDS.mapgroup = "mg_active";
                         break;
                     case SRCDSConfig.CSGOGamemodes.Deathmatch:
-                        this.settings.SRCDS.game_mode = 1;
-                        this.settings.SRCDS.game_type = 2;
+                        this.settings.SRCDS.game_mode = 2;
+                        this.settings.SRCDS.game_type = 1;
                         this.settings.SRCDS.mapgroup = "mg_allclassic";
                         break;
                     case SRCDSConfig.CSGOGamemodes.Demolition:

@@ -96,6 +96,9 @@ namespace srcdsModule.Tests
 
             var saved = new ConfigSerializer(this.ConfigFile).Load<SRCDSConfig>("", true).SRCDS;
             Assert.Equal((2, 0, "mg_active"), (saved.game_mode, saved.game_type, saved.mapgroup));
+
+            this.module.settings.OnSettingModified(nameof(SRCDSConfig.SRCDSSettings.CSGOGamemode), SRCDSConfig.CSGOGamemodes.Deathmatch);
+            Assert.Equal((2, 1, "mg_allclassic"), (this.module.settings.SRCDS.game_mode, this.module.settings.SRCDS.game_type, this.module.settings.SRCDS.mapgroup));
         }
 
         [Fact]
@@ -114,6 +117,7 @@ namespace srcdsModule.Tests
             Assert.Contains("+ip 127.0.0.1 -insecure +rcon_password ", line);
             Assert.DoesNotContain("+sv_password", line);
             Assert.DoesNotContain("-tickrate", line);
+            Assert.Contains("already running", this.app.Start().Reason);
 
             this.app.WriteLine("say hello");
             this.WaitForLine("Command: say hello");

@@ -103,6 +103,10 @@ namespace srcdsModule
         /// </summary>
         public ActionResult Start()
         {
+            if (this.process != null && !this.process.HasExited)
+            {
+                return ActionResult.FailureReason("The server is already running.");
+            }
             var srcds = this.module.settings.SRCDS;
             var tv = this.module.settings.SourceTV;
             string exe = this.currentApp == null ? "" : Path.GetFullPath(Path.Combine(this.InstallFolder, srcds.ExecPath, this.module.os == SupportedOS.Windows ? "srcds.exe" : "srcds_run"));
