@@ -60,8 +60,7 @@ while ((command = Console.ReadLine()) != null)
                 app.WriteLine(command);
                 break;
             }
-            var parameters = method.GetParameters();
-            Print(method.Invoke(web, parameters.Select((p, i) => p.ParameterType == typeof(string[]) ? words[i + 1].Split(',') : Convert.ChangeType(words[i + 1], p.ParameterType)).ToArray()));
+            Print(method.Invoke(web, method.GetParameters().Select((p, i) => p.ParameterType == typeof(string[]) ? words[i + 1].Split(',') : Convert.ChangeType(words[i + 1], p.ParameterType)).ToArray()));
             break;
     }
 }
